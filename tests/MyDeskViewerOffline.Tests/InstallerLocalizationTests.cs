@@ -57,9 +57,12 @@ public class InstallerLocalizationTests
     [Fact]
     public void EngineProgressIsTranslated()
     {
+        InstallerLocalization.SetLanguage("en");
+        var message = InstallerLocalization.T("InstallingFile", @"bin\app.dll");
+
         InstallerLocalization.SetLanguage("pl");
 
-        Assert.Equal(@"Instalowanie: bin\app.dll", InstallerLocalization.TranslateProgress(@"Installing: bin\app.dll"));
+        Assert.Equal(@"Instalowanie: bin\app.dll", InstallerLocalization.TranslateProgress(message));
         Assert.Equal("Checking runtime...", InstallerLocalization.TranslateProgress("Checking runtime..."));
     }
 
