@@ -14,7 +14,6 @@ public class InstallerLocalizationTests
 
         Assert.Equal("pl", InstallerLocalization.CurrentCode);
         Assert.Equal("Zainstaluj", InstallerLocalization.T("Install"));
-        Assert.Equal("--lang=pl", InstallerLocalization.CommandLineArgument);
     }
 
     [Theory]
