@@ -212,17 +212,16 @@ internal static class InstallerLocalization
             return "en";
         }
 
-        // Codes are lower-cased, so a code resolved through this path matches a differently cased
-        // resource name only because AvailableCodes ignores case; the returned value is the
-        // lower-cased form, not the resource's own spelling.
+        // Codes are lower-cased for the lookup; AvailableCodes ignores case and gives back the
+        // resource's own spelling, which the case-sensitive resource name needs.
         var normalized = code.Trim().Replace('_', '-').ToLowerInvariant();
         // Falls back from most to least specific tag, e.g. "pt-br-x" tries "pt-br-x", then
         // "pt-br", then "pt"; if none has a bundled file the result is "en".
         while (!string.IsNullOrEmpty(normalized))
         {
-            if (AvailableCodes.Contains(normalized))
+            if (AvailableCodes.TryGetValue(normalized, out var bundled))
             {
-                return normalized;
+                return bundled;
             }
 
             var dash = normalized.LastIndexOf('-');
