@@ -230,7 +230,7 @@ public partial class MainWindow : Window
         var installed = InstallerEngine.IsInstalled();
 
         ModeText.Text = installed ? InstallerLocalization.T("Installed") : InstallerLocalization.T("NotInstalled");
-        InstallPathText.Text = InstallerLocalization.T("InstallLocation", "C:\\Program Files\\elmetix.pl\\eView");
+        InstallPathText.Text = InstallerLocalization.T("InstallLocation", InstallerEngine.InstallDirectory);
 
         RepairButton.IsEnabled = installed && !_busy;
         UninstallButton.IsEnabled = installed && !_busy;
