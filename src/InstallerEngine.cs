@@ -319,8 +319,8 @@ internal static class InstallerEngine
         // had not finished yet does not stop a repair. The start call below still has to succeed.
         if (create is not 0 and not 1073)
             throw new InvalidOperationException("Could not create MyDeskViewerSvc. sc.exe exit code: " + create);
-        await RunHiddenAsync("sc.exe", "description \"MyDeskViewerSvc\" \"MyDeskViewer background service\"");
-        var start = await RunHiddenAsync("sc.exe", "start \"MyDeskViewerSvc\"");
+        await RunHiddenAsync("sc.exe", $"description \"{ServiceName}\" \"MyDeskViewer background service\"");
+        var start = await RunHiddenAsync("sc.exe", $"start \"{ServiceName}\"");
         // Exit code 1056 means the service is already running, which counts as success here.
         if (start is not 0 and not 1056)
             throw new InvalidOperationException("Could not start MyDeskViewerSvc. sc.exe exit code: " + start);
