@@ -25,7 +25,7 @@ internal static class InstallerLocalization
     private static readonly Assembly ResourceAssembly = typeof(InstallerLocalization).Assembly;
     /// <summary>
     /// Static initializers run in textual order: AvailableCodes must be filled before
-    /// AvailableLanguages (line 33) reads it, so keep this field above that one.
+    /// AvailableLanguages reads it, so keep this field above that one.
     /// </summary>
     private static readonly HashSet<string> AvailableCodes = DiscoverLanguageCodes();
     private static readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, string>> TranslationCache =
