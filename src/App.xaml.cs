@@ -64,9 +64,8 @@ public partial class App : Application
     /// Ustawiamy język interfejsu systemu Windows (<see cref="CultureInfo.InstalledUICulture"/>),
     /// jeżeli nie podano jawnie argumentu --lang lub /lang.
     /// </summary>
-    private static void ApplyWindowsSystemUiCultureIfNoLanguageArgument(IEnumerable<string> rawArgs)
+    private static void ApplyWindowsSystemUiCultureIfNoLanguageArgument(IEnumerable<string> args)
     {
-        string[] args = rawArgs.ToArray();
         bool languageArgumentProvided = args.Any(value =>
             value.Equals("--lang", StringComparison.OrdinalIgnoreCase) ||
             value.Equals("/lang", StringComparison.OrdinalIgnoreCase) ||
